@@ -190,7 +190,7 @@ namespace IrisMobileEyes
                     rEyeOverlay = null;
                 }
                 if (cameraError == libMobileEyes.Net.RME_Error.RME_Success_Capture_Canceled)
-                            btn.Enabled = true;
+                            frm.Invoke(new System.Windows.Forms.MethodInvoker(delegate { btn.Enabled = true; }));
                 //In case user cancles capturing; device will not cause the acceptance callback
                 try
                 {
@@ -202,7 +202,11 @@ namespace IrisMobileEyes
                 catch { }
             }
             catch (Exception ex)
-            { }
+            {
+                // The capture failed: UpdateGui still re-enables the button and shows what was kept.
+                try { frm.Invoke(new System.Windows.Forms.MethodInvoker(UpdateGui)); }
+                catch { }
+            }
         }
 
         // Updates the GUI when a frame is collected from the Iris Capture device.
@@ -301,7 +305,9 @@ namespace IrisMobileEyes
         {
             // Raise the device changed event on the GUI thread.
             if (frm.InvokeRequired)
-                frm.BeginInvoke(DeviceChangedHandler, new object[] { deviceChanged });
+                frm.BeginInvoke(new libMobileEyes.Net.DeviceChangedCallBack(libDeviceChangedCallBack), new object[] { deviceChanged });
+            else if (DeviceChangedHandler != null)
+                DeviceChangedHandler(deviceChanged);
         }
 
 

@@ -121,6 +121,15 @@ namespace IrisMobileEyes.Tests
         }
 
         [Fact]
+        public void CaptureWhoseHandlerThrowsStillEnablesTheButton()
+        {
+            eyes.IrisCaptured += () => { throw new InvalidOperationException(); };
+            eyes.StartCapture(2);
+            Assert.True(Pump(() => button.Enabled));
+            Assert.Same(eyes.lEye, pbLeft.Image);
+        }
+
+        [Fact]
         public void UnknownEyeTypeCapturesNothingAndClearsTheBoxes()
         {
             eyes.StartCapture(2);
@@ -143,6 +152,8 @@ namespace IrisMobileEyes.Tests
         [Fact]
         public void UnInitDuringCaptureCancelsIt()
         {
+            int enabledThread = 0;
+            button.EnabledChanged += (sender, e) => enabledThread = Thread.CurrentThread.ManagedThreadId;
             eyes.StartCapture(2);
             Assert.True(Pump(() => pbLeft.Image != null, 0));
             eyes.UnInitMobileEyes();
@@ -150,6 +161,7 @@ namespace IrisMobileEyes.Tests
             Assert.Equal(0, captured);
             Assert.Null(eyes.lEye);
             Assert.Null(eyes.rEye);
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, enabledThread);
         }
     }
 }
